@@ -1,0 +1,36 @@
+using System;
+using System.IO;
+using System.Linq;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+public static class Game
+{
+    /// <summary>Starts as the example does, with a config folder of its own (a new save).</summary>
+    public static void StartFresh()
+    {
+        BepInEx.Paths.ConfigPath = Path.Combine(Path.GetTempPath(), "championset-" + Guid.NewGuid().ToString("N"));
+        Host.Start();
+    }
+}
+
+public class LoadTests
+{
+    [Fact]
+    public void LoadPatchesTheTwelveMethodsAndBindsTheStockKey()
+    {
+        Game.StartFresh();
+        var patched = Host.PatchedBy("local.welvera.championset").Select(m => m.DeclaringType.Name + "." + m.Name).ToList();
+        Assert.Equal(new[]
+        {
+            "CustomItemVisuals.CloneAndSetVisuals", "Item.GetBuyValue", "ItemManager.InstantiateSpecialVisuals",
+            "ItemManager.InstantiateVisuals", "ItemManager.Internal_PutBackSpecialVisual", "ItemManager.Internal_PutBackVisual",
+            "ItemVisual.Awake", "Merchant.OnReceiveConfirmStartShopping", "MerchantPouch.RefreshInventory",
+            "ResourcesPrefabManager.GetItemIcon", "SL_Item.ApplyToItem", "VisualSlot.PositionVisuals",
+        }, patched.OrderBy(n => n, StringComparer.Ordinal));
+        string cfg = File.ReadAllText(Path.Combine(BepInEx.Paths.ConfigPath, "local.welvera.championset.cfg"));
+        Assert.Contains("[CierzoGeneralStore]", cfg);
+        Assert.Contains("SeededStock", cfg);
+    }
+}
