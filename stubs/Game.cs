@@ -189,19 +189,19 @@ public class ResourcesPrefabManager
             Part<SkinnedMeshRenderer>(Strip("mdl_cha_ringMailarmor", 8), atlas),
             Part<SkinnedMeshRenderer>(Strip("mdl_cha_ringMailarmor_female", 10), atlas),
             Part<MeshRenderer>(null, Material("mat_cha_leatherBelt", "tex_cha_leatherBelt_d")));
-        Add(ChestDonor, "Mail Armor", 300, chest, null, true);
+        Add(ChestDonor, "Mail Armor", 300, chest, null);
         Add(HelmetDonor, "Mail Helm", 150,
             Visual(HelmetDonor + "_MailHelm_v", false, Part<SkinnedMeshRenderer>(Strip("mdl_cha_ringMailarmorHelm", 6), atlas)),
-            Visual(HelmetDonor + "_MailHelm_e_v", true, Part<MeshRenderer>(Strip("mdl_cha_ringMailarmorHelmWorld", 7), atlas)), true);
-        Add(BootsDonor, "Mail Boots", 150, Visual(BootsDonor + "_MailBoots_v", false, Part<MeshRenderer>(null, atlas)), null, true);
+            Visual(HelmetDonor + "_MailHelm_e_v", true, Part<MeshRenderer>(Strip("mdl_cha_ringMailarmorHelmWorld", 7), atlas)));
+        Add(BootsDonor, "Mail Boots", 150, Visual(BootsDonor + "_MailBoots_v", false, Part<MeshRenderer>(null, atlas)), null);
         Add(SwordDonor, "Great Sword", 400, Visual(SwordDonor + "_GreatSword_v", false,
             Part<MeshRenderer>(null, Material("mat_itm_hugeSword_d", "tex_itm_hugeSword_d"),
-                Material("mat_env_atlasStoneOrnate_a", "tex_env_atlasStoneOrnate_d"), Material("mat_itm_leatherGrip", "tex_itm_leatherGrip_d"))), null, false);
+                Material("mat_env_atlasStoneOrnate_a", "tex_env_atlasStoneOrnate_d"), Material("mat_itm_leatherGrip", "tex_itm_leatherGrip_d"))), null);
         Add(DaggerDonor, "Wide Dagger", 200, Visual(DaggerDonor + "_WideDagger_v", false,
-            Part<MeshRenderer>(null, Material("mat_itm_daggerWide_d", "tex_itm_daggerWide_d"))), null, false);
+            Part<MeshRenderer>(null, Material("mat_itm_daggerWide_d", "tex_itm_daggerWide_d"))), null);
     }
 
-    private void Add(int id, string name, int value, GameObject visual, GameObject special, bool armour)
+    private void Add(int id, string name, int value, GameObject visual, GameObject special)
     {
         var item = new GameObject(name).AddComponent<Item>();
         item.ItemID = id;
@@ -211,12 +211,9 @@ public class ResourcesPrefabManager
         item.SpecialVisualPrefab = special ? special.transform : null;
         item.ItemIcon = Sprite.Create(new Texture2D(64, 64, TextureFormat.RGBA32, false, false) { name = "tex_icon_" + id },
             new Rect(0f, 0f, 64f, 64f), new Vector2(0.5f, 0.5f), 100f);
-        if (armour)
-        {
-            var stats = item.gameObject.AddComponent<EquipmentStats>();
-            stats.MovementPenalty = -3f;
-            stats.PouchCapacityBonus = 1f;
-        }
+        var stats = item.gameObject.AddComponent<EquipmentStats>();
+        stats.MovementPenalty = -3f;
+        stats.PouchCapacityBonus = 1f;
         AddItemPrefab(item);
     }
 
@@ -254,7 +251,7 @@ public class ResourcesPrefabManager
         return material;
     }
 
-    /// <summary>A readable strip of count vertices rising up the body, skinned to bones 3 and 5.</summary>
+    /// <summary>A readable strip of count vertices rising up the body, skinned to bones 3, 5 and 17.</summary>
     private static Mesh Strip(string name, int count)
     {
         var triangles = new List<int>();
@@ -265,7 +262,7 @@ public class ResourcesPrefabManager
             vertices = Enumerable.Range(0, count).Select(i => new Vector3(i % 2 * 0.2f, 1.4f + i * 0.04f, 0f)).ToArray(),
             normals = Enumerable.Repeat(new Vector3(0f, 0f, 1f), count).ToArray(),
             tangents = Enumerable.Repeat(new Vector4(1f, 0f, 0f, 1f), count).ToArray(),
-            boneWeights = Enumerable.Repeat(new BoneWeight { boneIndex0 = 3, weight0 = 0.7f, boneIndex1 = 5, weight1 = 0.3f }, count).ToArray(),
+            boneWeights = Enumerable.Repeat(new BoneWeight { boneIndex0 = 3, weight0 = 0.5f, boneIndex1 = 5, weight1 = 0.3f, boneIndex2 = 17, weight2 = 0.2f }, count).ToArray(),
             bindposes = new Matrix4x4[20],
             bounds = new Bounds(new Vector3(0.1f, 1.55f, 0f), new Vector3(0.2f, 0.4f, 0.1f))
         };

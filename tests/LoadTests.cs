@@ -13,6 +13,17 @@ public static class Game
         BepInEx.Paths.ConfigPath = Path.Combine(Path.GetTempPath(), "championset-" + Guid.NewGuid().ToString("N"));
         Host.Start();
     }
+
+    /// <summary>What the action writes to the console, where the plugin logs.</summary>
+    public static string Log(Action action)
+    {
+        var previous = Console.Out;
+        var log = new StringWriter();
+        Console.SetOut(log);
+        try { action(); }
+        finally { Console.SetOut(previous); }
+        return log.ToString();
+    }
 }
 
 public class LoadTests
