@@ -37,13 +37,20 @@ public class StoreTests
         Assert.Equal(750, sold.GetBuyValue(Buyer, store, true));
     }
 
-    [Fact]
-    public void ADueRefreshAddsBackEachMissingItemOnce()
+    /// <summary>A new save's store, stocked by its first refresh, after the sword was bought.</summary>
+    static MerchantPouch PouchAfterTheSwordWasBought()
     {
         Game.StartFresh();
         var pouch = (MerchantPouch)Host.Store().MerchantPouch;
         pouch.RefreshInventory(null);
         pouch.GetItemsFromID(-848551)[0].transform.SetParent(null);
+        return pouch;
+    }
+
+    [Fact]
+    public void ADueRefreshAddsBackEachMissingItemOnce()
+    {
+        var pouch = PouchAfterTheSwordWasBought();
         EnvironmentConditions.GameTime += MerchantPouch.RefreshInterval;
         Assert.Contains("Cierzo General Store restock confirmed Cierzo SpecOp Sword (-848551)", Game.Log(() => pouch.RefreshInventory(null)));
         Assert.Equal(Host.Ids.OrderBy(id => id), pouch.GetComponentsInChildren<Item>(true).Select(item => item.ItemID).OrderBy(id => id));
@@ -52,10 +59,7 @@ public class StoreTests
     [Fact]
     public void NoRestockWhenNotDueAtAnotherStoreOrOnAClient()
     {
-        Game.StartFresh();
-        var pouch = (MerchantPouch)Host.Store().MerchantPouch;
-        pouch.RefreshInventory(null);
-        pouch.GetItemsFromID(-848551)[0].transform.SetParent(null);
+        var pouch = PouchAfterTheSwordWasBought();
         pouch.RefreshInventory(null);
         Assert.Empty(pouch.GetItemsFromID(-848551));
         var other = Host.Store("OtherHolderUID");
