@@ -39,11 +39,7 @@ public sealed class ChampionSet : BaseUnityPlugin
     private const int HelmetPrice = 500;
     private const int BootsPrice = 500;
     private const string GeneralStoreId = "jFw7BReLDkW6NT5msHloig";
-    /// <summary>
-    /// The three armour ids are repeated here as literals, so changing an id constant above also
-    /// needs the same change in this array.
-    /// </summary>
-    private static readonly int[] ShopItems = { -847550, -847551, -847552, SwordId, DaggerId };
+    private static readonly int[] ShopItems = { ArmorId, HelmetId, BootsId, SwordId, DaggerId };
     private static readonly int MainTex = Shader.PropertyToID("_MainTex");
     private static readonly int GenTex = Shader.PropertyToID("_GenTex");
     /// <summary>
