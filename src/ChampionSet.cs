@@ -46,30 +46,30 @@ public sealed class ChampionSet : BaseUnityPlugin
     /// Private resistance array of EquipmentStats, read and replaced through reflection in
     /// ApplyChampionStats.
     /// </summary>
-    private static readonly System.Reflection.FieldInfo Resistances = HarmonyLib.AccessTools.Field(typeof(EquipmentStats), "m_damageResistance");
+    private static readonly FieldInfo Resistances = AccessTools.Field(typeof(EquipmentStats), "m_damageResistance");
     /// <summary>
     /// Keyed by the source helmet mesh. A null value records a mask that did not match, so the
     /// mismatch is logged once and not retried.
     /// </summary>
-    private static readonly Dictionary<UnityEngine.Mesh, UnityEngine.Mesh> FeatherlessMeshes =
-        new Dictionary<UnityEngine.Mesh, UnityEngine.Mesh>();
+    private static readonly Dictionary<Mesh, Mesh> FeatherlessMeshes =
+        new Dictionary<Mesh, Mesh>();
     /// <summary>
     /// Keyed by the source chest mesh. A null value records collar data that did not match, so that
     /// mesh is not checked again.
     /// </summary>
-    private static readonly Dictionary<UnityEngine.Mesh, UnityEngine.Mesh> FittedCollars =
-        new Dictionary<UnityEngine.Mesh, UnityEngine.Mesh>();
+    private static readonly Dictionary<Mesh, Mesh> FittedCollars =
+        new Dictionary<Mesh, Mesh>();
     /// <summary>
     /// Only materials whose _MainTex name starts with this prefix are replaced; any other material
     /// on the visual is left as it is.
     /// </summary>
     private const string DonorAtlas = "tex_cha_ringmailarmor";
-    private static BepInEx.Configuration.ConfigEntry<string> seededInventories;
+    private static ConfigEntry<string> seededInventories;
     /// <summary>
     /// In-memory copy of the config list, compared ordinally because the keys are built from UIDs.
     /// </summary>
     private static HashSet<string> seededInventoryKeys;
-    private static UnityEngine.Texture2D albedo, surface;
+    private static Texture2D albedo, surface;
     private static BepInEx.Logging.ManualLogSource log;
     private void Awake()
     {
