@@ -85,37 +85,37 @@ public sealed class ChampionSet : BaseUnityPlugin
         // replacement material, so they load before any patch is installed.
         albedo = LoadTexture("ChampionAlbedo", false);
         surface = LoadTexture("ChampionSurface", true);
-        var h = new Harmony(PluginId);
+        var harmony = new Harmony(PluginId);
         // The weapon patches go on the same Harmony instance as the armour patches.
-        SpecOpWeapons.Initialize(h);
+        SpecOpWeapons.Initialize(harmony);
 
-        var shopVisualPrefix = new HarmonyMethod(typeof(ChampionSet),
+        var keepInOwnPool = new HarmonyMethod(typeof(ChampionSet),
             nameof(KeepVisualInOwnPool));
         // Both put-back methods take a pool id and the visual's Transform; the prefix can rewrite
         // that id before the game uses it.
         foreach (var methodName in new[] { "Internal_PutBackVisual", "Internal_PutBackSpecialVisual" })
-            h.Patch(AccessTools.Method(typeof(ItemManager), methodName,
-                new[] { typeof(int), typeof(Transform) }), prefix: shopVisualPrefix);
+            harmony.Patch(AccessTools.Method(typeof(ItemManager), methodName,
+                new[] { typeof(int), typeof(Transform) }), prefix: keepInOwnPool);
         var finishInstance = new HarmonyMethod(typeof(ChampionSet), nameof(FinishInstance));
         // Runs after the game instantiates a visual, receiving the Item and the Transform it
         // returned.
         foreach (var methodName in new[] { "InstantiateVisuals", "InstantiateSpecialVisuals" })
-            h.Patch(AccessTools.Method(typeof(ItemManager), methodName,
+            harmony.Patch(AccessTools.Method(typeof(ItemManager), methodName,
                 new[] { typeof(Item) }), postfix: finishInstance);
-        h.Patch(AccessTools.Method(typeof(SL_Item), nameof(SL_Item.ApplyToItem), new[] { typeof(Item) }),
+        harmony.Patch(AccessTools.Method(typeof(SL_Item), nameof(SL_Item.ApplyToItem), new[] { typeof(Item) }),
             postfix: new HarmonyMethod(typeof(ChampionSet), nameof(ApplyChampionStats)));
         // Priority Last makes this postfix run after other GetBuyValue postfixes, so its price is
         // the one returned.
-        h.Patch(AccessTools.Method(typeof(Item), nameof(Item.GetBuyValue),
+        harmony.Patch(AccessTools.Method(typeof(Item), nameof(Item.GetBuyValue),
             new[] { typeof(Character), typeof(Merchant), typeof(bool) }),
             postfix: new HarmonyMethod(typeof(ChampionSet), nameof(SetShopPrice)) { priority = Priority.Last });
         // Decide before a refresh whether it restocks, then add the stock afterwards.
-        h.Patch(AccessTools.Method(typeof(MerchantPouch), nameof(MerchantPouch.RefreshInventory),
+        harmony.Patch(AccessTools.Method(typeof(MerchantPouch), nameof(MerchantPouch.RefreshInventory),
             new[] { typeof(Dropable) }),
             prefix: new HarmonyMethod(typeof(ChampionSet), nameof(BeforeRestock)),
             postfix: new HarmonyMethod(typeof(ChampionSet), nameof(StockShop)));
         // Seed the existing General Store when the player chooses Shopping.
-        h.Patch(AccessTools.Method(typeof(Merchant), nameof(Merchant.OnReceiveConfirmStartShopping),
+        harmony.Patch(AccessTools.Method(typeof(Merchant), nameof(Merchant.OnReceiveConfirmStartShopping),
             new[] { typeof(bool), typeof(Character) }),
             prefix: new HarmonyMethod(typeof(ChampionSet), nameof(SeedExistingStock)));
     }
@@ -276,7 +276,7 @@ public sealed class ChampionSet : BaseUnityPlugin
         using (var reader = new System.IO.BinaryReader(stream))
         {
             int vertexCount = reader.ReadInt32();
-            uint vertexHash = reader.ReadUInt32();
+            uint triangleHash = reader.ReadUInt32();
             int indexCount = reader.ReadInt32();
             // A mesh that is unreadable or shaped differently returns null, and the donor mesh
             // stays in use.
@@ -288,7 +288,7 @@ public sealed class ChampionSet : BaseUnityPlugin
             uint hash = 2166136261;
             foreach (var index in source.GetTriangles(0))
                 hash = (hash ^ (uint)index) * 16777619;
-            if (hash != vertexHash)
+            if (hash != triangleHash)
                 return null;
             var vertices = source.vertices;
             var normals = source.normals;
@@ -480,12 +480,12 @@ public sealed class ChampionSet : BaseUnityPlugin
         // edited in place.
         var values = (float[])((float[])Resistances.GetValue(stats)).Clone();
         // The chest gets 12, 34 and 26; the helmet and boots get half of each.
-        float slash = isChest ? 12f : 6f;
-        values[(int)DamageType.Types.Ethereal] = slash;
-        values[(int)DamageType.Types.Decay] = slash;
+        float sharedResistance = isChest ? 12f : 6f;
+        values[(int)DamageType.Types.Ethereal] = sharedResistance;
+        values[(int)DamageType.Types.Decay] = sharedResistance;
         values[(int)DamageType.Types.Electric] = isChest ? 34f : 17f;
         values[(int)DamageType.Types.Frost] = isChest ? 26f : 13f;
-        values[(int)DamageType.Types.Fire] = slash;
+        values[(int)DamageType.Types.Fire] = sharedResistance;
         Resistances.SetValue(stats, values);
     }
 
