@@ -21,24 +21,24 @@ using UnityEngine;
 // variants, so no resource is patched.
 internal static class SpecOpWeapons
 {
-    const int SwordId = -848551, DaggerId = -848552;
-    static Texture2D color, surface, normal;
+    const int SwordId = ChampionSet.SwordId, DaggerId = ChampionSet.DaggerId;
+    static Texture2D dagger, daggerSurface, daggerNormal;
     static Texture2D blade, bladeSurface, bladeNormal;
     static Texture2D hilt, hiltSurface, hiltNormal;
-    static Sprite icon, swordIcon;
+    static Sprite daggerIcon, swordIcon;
     static bool IsSpecWeapon(int id) { return id == SwordId || id == DaggerId; }
 
     internal static void Initialize(Harmony harmony)
     {
         // Albedo maps load as sRGB (linear false), while surface and normal maps hold non-colour
         // data and load linear.
-        color = Load("DaggerAlbedo", false);
-        surface = Load("DaggerSurface", true);
-        normal = Load("DaggerNormal", true);
+        dagger = Load("DaggerAlbedo", false);
+        daggerSurface = Load("DaggerSurface", true);
+        daggerNormal = Load("DaggerNormal", true);
         // Icon textures are loaded without mipmaps.
         var sourceIcon = Load("DaggerIcon", false, false);
         // Each sprite covers the whole texture, pivots at its centre and uses 100 pixels per unit.
-        icon = Sprite.Create(sourceIcon, new Rect(0f, 0f, sourceIcon.width, sourceIcon.height), new Vector2(0.5f, 0.5f), 100f);
+        daggerIcon = Sprite.Create(sourceIcon, new Rect(0f, 0f, sourceIcon.width, sourceIcon.height), new Vector2(0.5f, 0.5f), 100f);
         blade = Load("BladeAlbedo", false);
         bladeSurface = Load("BladeSurface", true);
         bladeNormal = Load("BladeNormal", true);
@@ -115,7 +115,7 @@ internal static class SpecOpWeapons
 
     private static void AfterIcon(Item __0, ref Sprite __result)
     {
-        if (__0 && IsSpecWeapon(__0.ItemID)) __result = __0.ItemID == SwordId ? swordIcon : icon;
+        if (__0 && IsSpecWeapon(__0.ItemID)) __result = __0.ItemID == SwordId ? swordIcon : daggerIcon;
     }
 
     internal static void Apply(GameObject model, int id)
@@ -153,7 +153,7 @@ internal static class SpecOpWeapons
         // Matching goes by name prefix or exact name for each ID. The sword has a blade set and a
         // hilt set, and any other material comes back unchanged.
         if (id == DaggerId && (original.name.StartsWith("mat_itm_daggerWide", StringComparison.Ordinal) ||
-            original.name == "Broad Dagger (Old Legion)")) return Finish(original, color, surface, normal);
+            original.name == "Broad Dagger (Old Legion)")) return Finish(original, dagger, daggerSurface, daggerNormal);
         if (id == SwordId && (original.name.StartsWith("mat_itm_hugeSword", StringComparison.Ordinal) ||
             original.name.StartsWith("BladeAlbedo (Old Legion)", StringComparison.Ordinal))) return Finish(original, blade, bladeSurface, bladeNormal);
         if (id == SwordId && (original.name.StartsWith("mat_env_atlasStoneOrnate", StringComparison.Ordinal) ||
