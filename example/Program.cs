@@ -55,7 +55,7 @@ public static class Host
 
     static void PrintLoad()
     {
-        string cfg = Path.Combine(Paths.ConfigPath, "local.welvera.championset.cfg");
+        string cfg = ConfigFile();
         Console.WriteLine(cfg + (File.Exists(cfg) ? " holds: " + SeededStock() : " is missing"));
         foreach (var type in new[] { typeof(ChampionSet), AccessTools.TypeByName("SpecOpWeapons") })
             foreach (var field in type.GetFields(BindingFlags.NonPublic | BindingFlags.Static))
@@ -70,10 +70,11 @@ public static class Host
             Console.WriteLine("  " + method.DeclaringType.Name + "." + method.Name);
     }
 
+    public static string ConfigFile() { return Path.Combine(Paths.ConfigPath, "local.welvera.championset.cfg"); }
+
     public static string SeededStock()
     {
-        string cfg = Path.Combine(Paths.ConfigPath, "local.welvera.championset.cfg");
-        return File.ReadAllLines(cfg).First(line => line.StartsWith("SeededStock")).Trim();
+        return File.ReadAllLines(ConfigFile()).First(line => line.StartsWith("SeededStock")).Trim();
     }
 
     public static Item Prefab(int id) { return ResourcesPrefabManager.Instance.GetItemPrefab(id); }

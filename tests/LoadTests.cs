@@ -40,7 +40,7 @@ public class LoadTests
             "ItemVisual.Awake", "Merchant.OnReceiveConfirmStartShopping", "MerchantPouch.RefreshInventory",
             "ResourcesPrefabManager.GetItemIcon", "SL_Item.ApplyToItem", "VisualSlot.PositionVisuals",
         }, patched.OrderBy(n => n, StringComparer.Ordinal));
-        string cfg = File.ReadAllText(Path.Combine(BepInEx.Paths.ConfigPath, "local.welvera.championset.cfg"));
+        string cfg = File.ReadAllText(Host.ConfigFile());
         Assert.Contains("[CierzoGeneralStore]", cfg);
         Assert.Contains("SeededStock", cfg);
     }

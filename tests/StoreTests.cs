@@ -89,7 +89,7 @@ public class StoreTests
     public void ASaveWithTheOlderKeyGetsOnlyTheWeapons()
     {
         Game.StartFresh();
-        File.WriteAllText(Path.Combine(BepInEx.Paths.ConfigPath, "local.welvera.championset.cfg"),
+        File.WriteAllText(Host.ConfigFile(),
             "[CierzoGeneralStore]\nSeededStock = HostCharacterUID:jFw7BReLDkW6NT5msHloig\n");
         Host.Start();
         Assert.Equal("Cierzo SpecOp Sword, Cierzo SpecOp Dagger", Shop(Host.Store()));
