@@ -60,9 +60,10 @@ public static class Host
         foreach (var type in new[] { typeof(ChampionSet), AccessTools.TypeByName("SpecOpWeapons") })
             foreach (var field in type.GetFields(BindingFlags.NonPublic | BindingFlags.Static))
             {
-                if (field.GetValue(null) is Texture2D texture)
+                var value = field.GetValue(null);
+                if (value is Texture2D texture)
                     Console.WriteLine("  texture " + texture.name + " " + texture.width + "x" + texture.height);
-                if (field.GetValue(null) is Sprite sprite)
+                if (value is Sprite sprite)
                     Console.WriteLine("  sprite " + field.Name + " of " + sprite.texture.name + " " + sprite.texture.width + "x" + sprite.texture.height);
             }
         Console.WriteLine("Patched by local.welvera.championset:");
@@ -94,12 +95,18 @@ public static class Host
     public static readonly DamageType.Types[] Resistances =
         { DamageType.Types.Ethereal, DamageType.Types.Decay, DamageType.Types.Fire, DamageType.Types.Electric, DamageType.Types.Frost };
 
+    /// <summary>The mesh a renderer draws: a skinned one's own, or its MeshFilter's.</summary>
+    public static Mesh MeshOf(Renderer renderer)
+    {
+        return renderer is SkinnedMeshRenderer skinned ? skinned.sharedMesh : renderer.GetComponent<MeshFilter>()?.sharedMesh;
+    }
+
     public static void Describe(GameObject visual)
     {
         Console.WriteLine(visual.name + ":");
         foreach (var renderer in visual.GetComponentsInChildren<Renderer>(true))
         {
-            var mesh = renderer is SkinnedMeshRenderer skinned ? skinned.sharedMesh : renderer.GetComponent<MeshFilter>()?.sharedMesh;
+            var mesh = MeshOf(renderer);
             Console.WriteLine("  " + (mesh ? mesh.name : "(no mesh)") + ": " + string.Join(", ", renderer.sharedMaterials.Select(m =>
                 m.name + " [" + string.Join(" ", new[] { "_MainTex", "_GenTex", "_NormTex" }.Select(p => m.GetTexture(p)?.name)) + "]")));
         }

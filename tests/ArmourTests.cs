@@ -12,8 +12,7 @@ public class ArmourTests
 
     static Mesh[] Meshes(Transform visual)
     {
-        return visual.GetComponentsInChildren<Renderer>(true).Select(r =>
-            r is SkinnedMeshRenderer skinned ? skinned.sharedMesh : r.GetComponent<MeshFilter>()?.sharedMesh).Where(m => m).ToArray();
+        return visual.GetComponentsInChildren<Renderer>(true).Select(Host.MeshOf).Where(m => m).ToArray();
     }
 
     [Fact]
